@@ -717,5 +717,3 @@ VALUES($id,$ti,$ch,$la,$er,$ra,$no,$st,$en,$du,$vo,$eb,$ad,$pl,$lp,$up)", ps);
         catch (Exception ex) { Log.Write("Backup failed: " + ex.Message); }
     }
 }
-
-public class UserError : Exception { public UserError(string m) : base(m) { } }

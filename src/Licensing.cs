@@ -1,3 +1,4 @@
+using System.IO;
 using Mint.Client;
 
 namespace Moodline;

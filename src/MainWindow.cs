@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
             case "song":
                 return _db.Song(Str(a, "id"));
             case "mostPlayed":
-                return _db.MostPlayed(Int(a, "days", 30), Int(a, "limit", 8)).Select(x => new { song = x.Song, plays = x.Plays });
+                return _db.MostPlayed(Int(a, "days", 30), Int(a, "limit", 8)).Select(x => new { song = x.Song, plays = x.Count });
             case "playList":
             {
                 RequirePlayable();

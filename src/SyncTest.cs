@@ -124,7 +124,7 @@ public static class SyncTest
                 Parts = { new BlendPart { Mood = MoodId(b, "Sober"), Weight = 60 },
                           new BlendPart { Mood = MoodId(b, "English"), Weight = 40 } },
             });
-            b.RecordPlay("syncB000001");
+            b.RecordPlay("syncB000001", false);
 
             // B starts the sync and both sides' changes must cross, so afterwards each library
             // holds the other's edits, removals, blends and plays.
@@ -192,7 +192,7 @@ public static class SyncTest
         string Key(Db db)
         {
             var names = db.Moods().ToDictionary(m => m.Id, m => m.Name);
-            return string.Join("|", db.Songs(new Db.Query(Mode: "all")).OrderBy(s => s.Id).Select(s =>
+            return string.Join("|", db.Songs(new Db.Query(Scope: "all")).OrderBy(s => s.Id).Select(s =>
                     $"{s.Id}:{s.Title}:{s.Rating}:{string.Join(",", s.Moods.Select(m => names[m]).OrderBy(n => n))}"))
                        + "#" + string.Join(",", db.Blends().Select(b => b.Name).OrderBy(n => n))
                        + "#" + string.Join(",", db.Moods().Select(m => m.Name).OrderBy(n => n));

@@ -1,0 +1,21 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Moodline.Tests;
+
+/// <summary>Points the program's data folder, and the profile folder the key stand-in uses, at a scratch folder before anything reads them.</summary>
+static class Scratch
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "moodline-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("MOODLINE_TEST_LOCALAPPDATA", Root);
+        Environment.SetEnvironmentVariable("HOME", Root);
+    }
+
+    /// <summary>A fresh folder of its own for one test.</summary>
+    public static string Dir() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+}
