@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 namespace Moodline.Tests;
 
@@ -11,6 +12,7 @@ static class Scratch
     [ModuleInitializer]
     internal static void Init()
     {
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("MOODLINE_TEST_LOCALAPPDATA", Root);
         Environment.SetEnvironmentVariable("HOME", Root);
@@ -18,4 +20,11 @@ static class Scratch
 
     /// <summary>A fresh folder of its own for one test.</summary>
     public static string Dir() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+
+    /// <summary>A new library in a folder of its own.</summary>
+    public static Db NewDb() => new(Path.Combine(Dir(), "moodline.db"));
+
+    public static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
+
+    public static long MoodId(Db db, string name) => db.Moods().First(m => m.Name == name).Id;
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 
 namespace Moodline.Tests;
 
+[Collection("data folder")]
 public class SyncTests
 {
     [Fact]
