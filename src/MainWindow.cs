@@ -580,7 +580,7 @@ public sealed partial class MainWindow : Window
                 // Only ever the store, never an arbitrary address handed over by the screen.
                 var url = Str(a, "url");
                 // The second test is already covered by the first, because it has the same prefix.
-                if (!url.StartsWith("https://bratavioapps.com/", StringComparison.OrdinalIgnoreCase) && url != "https://bratavioapps.com/privacy")
+                if (!url.StartsWith(Licensing.ServerUrl + "/", StringComparison.OrdinalIgnoreCase) && url != Licensing.PrivacyUrl)
                     throw new UserError("That link cannot be opened.");
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 return null;
