@@ -1,3 +1,4 @@
+using static Moodline.SyncTest;
 using static Moodline.Tests.Scratch;
 
 namespace Moodline.Tests;

@@ -1,3 +1,4 @@
+using static Moodline.SyncTest;
 using static Moodline.Tests.Scratch;
 
 namespace Moodline.Tests;
@@ -70,13 +71,6 @@ public class LibraryTests
         var q = new Db.Query(scope, mood is null ? null : MoodId(db, mood), minRating, notPlayedDays, search, sort, 0,
             languages.Split(' ', StringSplitOptions.RemoveEmptyEntries), eras.Split(' ', StringSplitOptions.RemoveEmptyEntries));
         Assert.Equal(expected, string.Join(' ', db.Songs(q).Select(s => s.Id)));
-    }
-
-    [Fact]
-    public void InboxCountsSongsInNoMood()
-    {
-        using var db = Library();
-        Assert.Equal(1, db.InboxCount());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using static Moodline.SyncTest;
 using static Moodline.Tests.Scratch;
 
 namespace Moodline.Tests;

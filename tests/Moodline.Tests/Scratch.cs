@@ -25,6 +25,4 @@ static class Scratch
     public static Db NewDb() => new(Path.Combine(Dir(), "moodline.db"));
 
     public static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
-
-    public static long MoodId(Db db, string name) => db.Moods().First(m => m.Name == name).Id;
 }
