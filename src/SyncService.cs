@@ -180,7 +180,9 @@ public sealed partial class SyncService : IDisposable
         await WritePlain(s, new JsonObject { ["t"] = "confirm", ["mac"] = Mac(key, "initiator") }, cts.Token);
         var answer = await ReadPlain(s, cts.Token);
         if ((string?)answer["t"] == "error") throw new UserError(ErrorText((string?)answer["msg"]));
-        if (!CryptographicOperations.FixedTimeEquals(Convert.FromBase64String((string)answer["mac"]!), Convert.FromBase64String(Mac(key, "responder"))))
+        if (!CryptographicOperations.FixedTimeEquals(Convert.FromBase64String((string)answer["mac"]!), Convert.FromBase64String(Mac(key, "responder")))
+            || !CryptographicOperations.FixedTimeEquals(Convert.FromBase64String((string?)hello["commit"] ?? ""),
+                                                        Commit(key, Convert.FromBase64String((string?)answer["nonce"] ?? ""))))
             throw new UserError("That device answered with the wrong key. Pairing stopped.");
         var name = (string?)hello["name"] ?? "Device";
         StorePair(peerId, name, key);
@@ -213,6 +215,10 @@ public sealed partial class SyncService : IDisposable
     /// either side ever sending it. A wrong code is caught here, not after a full sync.</summary>
     static string Mac(byte[] key, string role)
         => Convert.ToBase64String(HMACSHA256.HashData(key, System.Text.Encoding.UTF8.GetBytes("moodline confirm " + role)));
+
+    /// <summary>The responder binds itself to its key before it sees the initiator's MAC, and opens this only
+    /// after that MAC checked out, so a device that learns the code from the MAC is already too late.</summary>
+    static byte[] Commit(byte[] key, byte[] nonce) => HMACSHA256.HashData(nonce, key);
 
     void StorePair(string id, string name, byte[] key)
     {
@@ -310,24 +316,27 @@ public sealed partial class SyncService : IDisposable
 
     async Task ServePair(NetworkStream s, JsonNode hello, CancellationToken ct)
     {
-        if (!PairingOpen)
+        var code = _code;
+        // Each attempt is counted as a guess before it is checked, so attempts at once can't outrun the count.
+        if (code == null || !PairingOpen || Interlocked.Increment(ref _codeFailures) > 3)
         { await WritePlain(s, new JsonObject { ["t"] = "error", ["msg"] = "not-pairing" }, ct); return; }
-        var code = _code!;
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        await WritePlain(s, new JsonObject { ["t"] = "pair", ["id"] = _id, ["name"] = Name,
-                                             ["pub"] = Convert.ToBase64String(ecdh.ExportSubjectPublicKeyInfo()) }, ct);
         var peerId = (string)hello["id"]!;
         var key = PairKey(ecdh, (string)hello["pub"]!, code, _id, peerId);
+        var nonce = RandomNumberGenerator.GetBytes(16);
+        await WritePlain(s, new JsonObject { ["t"] = "pair", ["id"] = _id, ["name"] = Name,
+                                             ["pub"] = Convert.ToBase64String(ecdh.ExportSubjectPublicKeyInfo()),
+                                             ["commit"] = Convert.ToBase64String(Commit(key, nonce)) }, ct);
         var confirm = await ReadPlain(s, ct);
         var good = (string?)confirm["t"] == "confirm"
             && CryptographicOperations.FixedTimeEquals(Convert.FromBase64String((string?)confirm["mac"] ?? ""), Convert.FromBase64String(Mac(key, "initiator")));
         if (!good)
         {
-            if (++_codeFailures >= 3) ClosePairing();       // three wrong guesses close the window
+            if (_codeFailures >= 3) ClosePairing();       // three guesses close the window
             await WritePlain(s, new JsonObject { ["t"] = "error", ["msg"] = "wrong-code" }, ct);
             return;
         }
-        await WritePlain(s, new JsonObject { ["t"] = "confirm", ["mac"] = Mac(key, "responder") }, ct);
+        await WritePlain(s, new JsonObject { ["t"] = "confirm", ["mac"] = Mac(key, "responder"), ["nonce"] = Convert.ToBase64String(nonce) }, ct);
         StorePair(peerId, (string?)hello["name"] ?? "Device", key);
         ClosePairing();
     }
