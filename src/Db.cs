@@ -571,20 +571,20 @@ VALUES($id,$ti,$ch,$la,$er,$ra,$no,$st,$en,$du,$vo,$eb,$ad,$pl,$lp,$up)",
             switch (t.Kind)
             {
                 case "song":
-                    var theirsS = Scalar<string>("SELECT updated_at FROM songs WHERE id=$k", ("$k", t.Key));
+                    var songUpdated = Scalar<string>("SELECT updated_at FROM songs WHERE id=$k", ("$k", t.Key));
                     // A local copy edited after the deletion survives. Deleting the song row
                     // cascades through song_moods.
-                    if (theirsS is not null && string.CompareOrdinal(theirsS, t.DeletedAt) <= 0) { Exec("DELETE FROM songs WHERE id=$k", ("$k", t.Key)); res.SongsRemoved++; }
+                    if (songUpdated is not null && string.CompareOrdinal(songUpdated, t.DeletedAt) <= 0) { Exec("DELETE FROM songs WHERE id=$k", ("$k", t.Key)); res.SongsRemoved++; }
                     break;
                 case "mood":
-                    var theirsM = Scalar<string>("SELECT updated_at FROM moods WHERE uid=$k", ("$k", t.Key));
-                    if (theirsM is not null && string.CompareOrdinal(theirsM, t.DeletedAt) <= 0) { Exec("DELETE FROM moods WHERE uid=$k", ("$k", t.Key)); res.MoodsRemoved++; }
+                    var moodUpdated = Scalar<string>("SELECT updated_at FROM moods WHERE uid=$k", ("$k", t.Key));
+                    if (moodUpdated is not null && string.CompareOrdinal(moodUpdated, t.DeletedAt) <= 0) { Exec("DELETE FROM moods WHERE uid=$k", ("$k", t.Key)); res.MoodsRemoved++; }
                     break;
                 case "blend":
-                    var theirsB = Scalar<string>("SELECT updated_at FROM blends WHERE uid=$k", ("$k", t.Key));
+                    var blendUpdated = Scalar<string>("SELECT updated_at FROM blends WHERE uid=$k", ("$k", t.Key));
                     // Blend removals are counted under BlendsChanged because MergeResult has no
                     // separate removal counter.
-                    if (theirsB is not null && string.CompareOrdinal(theirsB, t.DeletedAt) <= 0) { Exec("DELETE FROM blends WHERE uid=$k", ("$k", t.Key)); res.BlendsChanged++; }
+                    if (blendUpdated is not null && string.CompareOrdinal(blendUpdated, t.DeletedAt) <= 0) { Exec("DELETE FROM blends WHERE uid=$k", ("$k", t.Key)); res.BlendsChanged++; }
                     break;
                 default:
                     // Unknown kinds are neither applied nor remembered.
