@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
                 var list = _db.Songs(ToQuery(a));
                 // Each song is tagged with the mood it was played from, so early skips and plays
                 // count for that mood.
-                if (Long(a, "mood") is { } m0) foreach (var s in list) s.Via = m0;
+                if (Long(a, "mood") is { } mood) foreach (var s in list) s.Via = mood;
                 return Bool(a, "shuffle") ? Shuffle.Smart(list) : list;
             }
             case "blends":
@@ -343,9 +343,9 @@ public sealed partial class MainWindow : Window
             {
                 var id = Str(a, "id");
                 if (a.TryGetProperty("fields", out var f)) _db.UpdateSong(id, f);
-                // The moods are read again by key. The mm variable only shows that the key is
-                // present, so an empty array clears every mood.
-                if (a.TryGetProperty("moods", out var mm)) _db.SetSongMoods(id, Longs(a, "moods"));
+                // Only the key's presence is checked here; the moods are read again by key, so an
+                // empty array clears every mood.
+                if (a.TryGetProperty("moods", out _)) _db.SetSongMoods(id, Longs(a, "moods"));
                 // With quiet set, nothing is sent and no change time is stamped, so the edit alone
                 // does not trigger an auto-sync.
                 if (!Bool(a, "quiet")) Send("library-changed");
