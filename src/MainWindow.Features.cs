@@ -247,7 +247,7 @@ public sealed partial class MainWindow
   return `${v.videoWidth}x${v.videoHeight} frames=${q.totalVideoFrames} dropped=${q.droppedVideoFrames} player=${v.clientWidth}x${v.clientHeight}`; })()");
             // ExecuteScriptAsync returns JSON, so the string result comes quoted and has to be
             // deserialized.
-            return System.Text.Json.JsonSerializer.Deserialize<string>(json) ?? "";
+            return JsonSerializer.Deserialize<string>(json) ?? "";
         }
         catch (Exception ex) { return "error " + ex.Message; }
     }
@@ -339,11 +339,10 @@ public sealed partial class MainWindow
                 _app.CoreWebView2.NavigationCompleted += async (_, _) =>
                 {
                     await Task.Delay(2000);
-                    _ = Application.Current.Windows.Count;
 
                     // Sending the YouTube half to Google's sign-in page must open the sign-in
                     // window instead and leave the half on YouTube.
-                    _yt.CoreWebView2.Navigate("https://accounts.google.com/ServiceLogin?service=youtube&uilel=3&passive=true&continue=https%3A%2F%2Fwww.youtube.com%2Fsignin%3Faction_handle_signin%3Dtrue%26app%3Ddesktop%26next%3Dhttps%253A%252F%252Fwww.youtube.com%252F");
+                    _yt.CoreWebView2.Navigate(SignInWindow.SignInUrl);
                     await Task.Delay(9000);
                     var dialog = Application.Current.Windows.OfType<SignInWindow>().FirstOrDefault();
                     bool stayed = !(_yt.CoreWebView2.Source ?? "").Contains("accounts.google.com");
@@ -712,8 +711,8 @@ public sealed partial class MainWindow
         // The service runs its callbacks on the UI thread through this delegate. Ports can be set
         // by argument so test runs can use other ports.
         _sync = new SyncService(_db.DeviceId, _db.DeviceName, f => Dispatcher.InvokeAsync(f).Task,
-            int.TryParse(ArgAfter("--discovery-port"), out var discoveryPort) ? discoveryPort : 47811,
-            int.TryParse(ArgAfter("--sync-port"), out var syncPort) ? syncPort : 47812)
+            int.TryParse(ArgAfter("--discovery-port"), out var discoveryPort) ? discoveryPort : SyncService.DefaultDiscoveryPort,
+            int.TryParse(ArgAfter("--sync-port"), out var syncPort) ? syncPort : SyncService.DefaultSyncPort)
         {
             LoadPairs = () => JsonSerializer.Deserialize<List<SyncService.Pair>>(_db.Setting("pairs") ?? "[]") ?? new List<SyncService.Pair>(),
             DbExport = () => _db.Export(),

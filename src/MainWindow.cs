@@ -689,7 +689,7 @@ public sealed partial class MainWindow : Window
     /// <summary>A window rendered to a PNG through PrintWindow. Self-test only.</summary>
     static void SaveWindowPicture(Window window, string file)
     {
-        var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
+        var hwnd = new WindowInteropHelper(window).Handle;
         // WPF sizes are in device-independent units. Scaling by the DPI factor gives pixels, for
         // example 1400 × 1.5 = 2100.
         double scale = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice.M11 ?? 1;
