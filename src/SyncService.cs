@@ -411,7 +411,7 @@ public sealed partial class SyncService : IDisposable
     {
         var frame = await ReadFrame(s, ct);
         if (frame.Length < 28) throw new IOException("Short frame");
-        var cipher = new byte[frame.Length - 28]; var plain = cipher;
+        var plain = new byte[frame.Length - 28];
         using var gcm = new AesGcm(key, 16);
         gcm.Decrypt(frame.AsSpan(0, 12), frame.AsSpan(28), frame.AsSpan(12, 16), plain);
         return plain;
