@@ -17,8 +17,8 @@ public static class SyncTest
 {
     public static async Task<(int code, string output)> Run(string baseDir)
     {
-        var out_ = new List<string>();
-        void T(string name, bool ok, string extra = "") => out_.Add((ok ? "PASS" : "FAIL") + " " + name
+        var lines = new List<string>();
+        void Check(string name, bool ok, string extra = "") => lines.Add((ok ? "PASS" : "FAIL") + " " + name
             + (extra.Length > 0 ? " " + extra : ""));
 
         var dirA = Path.Combine(baseDir, "sync-a");
@@ -59,19 +59,19 @@ public static class SyncTest
             var mergeResult = b.ImportFrom(file);
             // B started with 2 songs and gains A's two it lacks; the shared id is merged rather
             // than added, giving 4 in all.
-            T("file import adds songs", b.SongCount() == 4 && mergeResult.SongsAdded == 2, mergeResult.ToString());
+            Check("file import adds songs", b.SongCount() == 4 && mergeResult.SongsAdded == 2, mergeResult.ToString());
             // A's mood arrived, and same-named moods are never doubled
-            T("same-named moods are not doubled", b.Moods().Count == 5,
-              string.Join("/", System.Linq.Enumerable.Select(b.Moods(), m => m.Name)));
-            T("newer edit kept", b.Song("syncA000002")!.Title == "Shared song (B edit)");
+            Check("same-named moods are not doubled", b.Moods().Count == 5,
+              string.Join("/", b.Moods().Select(m => m.Name)));
+            Check("newer edit kept", b.Song("syncA000002")!.Title == "Shared song (B edit)");
             // Mood ids are local to each database, so the mood is looked up by name in B rather
             // than reusing A's id.
-            T("moods follow the song", b.Song("syncA000003")!.Moods.Contains(MoodId(b, "Rainy Evening")));
+            Check("moods follow the song", b.Song("syncA000003")!.Moods.Contains(MoodId(b, "Rainy Evening")));
             var again = b.ImportFrom(file);
             // The second import of the same file must report no change at all, which proves the
             // merge does not double songs or moods.
-            T("importing twice changes nothing", !again.Any, again.ToString());
-            T("not a library refused", Throws(() =>
+            Check("importing twice changes nothing", !again.Any, again.ToString());
+            Check("not a library refused", Throws(() =>
             {
                 File.WriteAllText(file + ".bad", "{\"app\":\"x\"}");
                 b.ImportFrom(file + ".bad");
@@ -101,19 +101,19 @@ public static class SyncTest
             var epA = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, sa.SyncPort);
 
             // pairing needs the code — without it, nothing happens
-            T("pairing closed refuses", await ThrowsAsync(() => sb.PairWith("123456", epA)));
+            Check("pairing closed refuses", await ThrowsAsync(() => sb.PairWith("123456", epA)));
             var code = sa.OpenPairing();
             // Picks a code that is sure to differ from the real one, even if the real one happens
             // to be all zeros.
             var wrong = code == "000000" ? "111111" : "000000";
-            T("wrong code refused", await ThrowsAsync(() => sb.PairWith(wrong, epA)));
+            Check("wrong code refused", await ThrowsAsync(() => sb.PairWith(wrong, epA)));
             var (aid, aname) = await sb.PairWith(code, epA);
-            T("right code pairs both sides", aid == a.DeviceId && aname == "Desktop"
+            Check("right code pairs both sides", aid == a.DeviceId && aname == "Desktop"
                 && pairsA.Any(p => p.Id == b.DeviceId) && pairsB.Any(p => p.Id == a.DeviceId));
             // The stored key must be long and must not contain the pairing code, so the code
             // cannot be read back from saved pairs.
-            T("pair key stored protected", pairsB[0].Key.Length > 100 && !pairsB[0].Key.Contains(code));
-            T("pairing closes after use", !sa.PairingOpen);
+            Check("pair key stored protected", pairsB[0].Key.Length > 100 && !pairsB[0].Key.Contains(code));
+            Check("pairing closes after use", !sa.PairingOpen);
 
             // some differences on each side
             a.UpdateSong("syncA000001", Json("{\"title\":\"Only on A, renamed\",\"rating\":5}"));
@@ -129,14 +129,14 @@ public static class SyncTest
             // B starts the sync and both sides' changes must cross, so afterwards each library
             // holds the other's edits, removals, blends and plays.
             var result = await sb.SyncWith(a.DeviceId, epA);
-            T("sync over the network", result.Any, result.ToString());
-            T("A's rename reached B", b.Song("syncA000001")!.Title == "Only on A, renamed"
+            Check("sync over the network", result.Any, result.ToString());
+            Check("A's rename reached B", b.Song("syncA000001")!.Title == "Only on A, renamed"
                 && b.Song("syncA000001")!.Rating == 5);
-            T("A's removal reached B", b.Song("syncA000003") == null);
-            T("B's blend reached A with its moods", a.Blends().Any(x =>
+            Check("A's removal reached B", b.Song("syncA000003") == null);
+            Check("B's blend reached A with its moods", a.Blends().Any(x =>
                 x.Name == "Evening mix" && x.Parts.Count == 2));
-            T("B's song reached A", a.Song("syncB000001") != null && a.Song("syncB000001")!.Plays == 1);
-            T("both libraries now match", Same(a, b),
+            Check("B's song reached A", a.Song("syncB000001") != null && a.Song("syncB000001")!.Plays == 1);
+            Check("both libraries now match", Same(a, b),
                 $"A {a.SongCount()} songs, B {b.SongCount()} songs");
 
             // a device that never paired gets nothing — and says so
@@ -150,27 +150,27 @@ public static class SyncTest
             // refuses because it never paired with C's device id, not because the key is missing.
             var pairsC = new List<SyncService.Pair> { new() { Id = a.DeviceId, Name = "Desktop", Key = pairsB[0].Key } };
             sc.LoadPairs = () => pairsC; sc.SavePairs = l => pairsC = l;
-            T("unpaired device refused", await ThrowsAsync(() => sc.SyncWith(a.DeviceId, epA)));
-            T("stranger got nothing", c.SongCount() == 0);
+            Check("unpaired device refused", await ThrowsAsync(() => sc.SyncWith(a.DeviceId, epA)));
+            Check("stranger got nothing", c.SongCount() == 0);
 
             // forgetting a device locks it out again
             sa.Unpair(b.DeviceId);
             // Only A forgets B, yet B's sync must still be refused; one side's unpairing is enough
             // to lock the other out.
-            T("after unpairing, sync refused", await ThrowsAsync(() => sb.SyncWith(a.DeviceId, epA)));
+            Check("after unpairing, sync refused", await ThrowsAsync(() => sb.SyncWith(a.DeviceId, epA)));
 
             // ----- the daily safety copy ---------------------------------------
             a.DailyBackup();
             // At least one file is enough, because the backup folder may already hold copies from
             // earlier runs.
-            T("daily backup written", Directory.GetFiles(Db.BackupDir, "moodline-*.moodline").Length >= 1);
+            Check("daily backup written", Directory.GetFiles(Db.BackupDir, "moodline-*.moodline").Length >= 1);
         }
-        catch (Exception e) { out_.Add("FAIL exception " + e); }
+        catch (Exception e) { lines.Add("FAIL exception " + e); }
 
         // Exit code 2 means at least one check failed, including a thrown exception recorded as a
         // failure.
-        var failed = out_.Count(x => x.StartsWith("FAIL"));
-        return (failed > 0 ? 2 : 0, $"SYNC {out_.Count - failed}/{out_.Count} passed\n" + string.Join("\n", out_));
+        var failed = lines.Count(x => x.StartsWith("FAIL"));
+        return (failed > 0 ? 2 : 0, $"SYNC {lines.Count - failed}/{lines.Count} passed\n" + string.Join("\n", lines));
     }
 
     private static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
